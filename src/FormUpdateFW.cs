@@ -744,7 +744,7 @@ namespace CustomerFWUCallarioHeadset
                 }
                 if (Common.updateInfo.UpdateNXP)
                 {
-                    labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.NXPNewVer + "." + Common.updateInfo.TargetFWVer.ToString();
+                    labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.NXPNewVer + "." + Common.updateInfo.TargetFWVer.ToString("X4");
                 }
                 else
                 {

@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CustomerFWUCallarioHeadset.Tests
+{
+    /// <summary>
+    /// The update page run as the program runs it: a firmware package loaded by Program, the form
+    /// on its own UI thread, and the simulated headset.
+    /// </summary>
+    sealed class Page : IDisposable
+    {
+        public readonly FormUpdateFW Form;
+        readonly Thread thread;
+
+        public static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        /// <summary>Loads the package: the sample one, or one written from these keys.</summary>
+        public static void Load(Dictionary<string, object> keys = null)
+        {
+            string path = Path.Combine(Folder, "firmware.resources");
+            if (keys != null)
+            {
+                path = Path.Combine(Folder, "test-package.resources");
+                using (ResourceWriter writer = new ResourceWriter(path))
+                {
+                    foreach (KeyValuePair<string, object> key in keys)
+                        writer.AddResource(key.Key, key.Value);
+                }
+            }
+            Common.synapse = false;
+            Common.NextPage = PageIndex.Close;
+            Common.NXPFWNeedUpdate = Common.CXFWNeedUpdate = false;
+            Program.LoadPackage(path);
+        }
+
+        /// <summary>A package for the chip alone, with text image lines.</summary>
+        public static Dictionary<string, object> ChipPackage(string pid, string target, params string[] lines)
+        {
+            Dictionary<string, object> keys = new Dictionary<string, object>
+            {
+                { "ProductName", "Test Headset" }, { "VID", "1209" }, { "PID", pid }, { "ROMVID", "1209" }, { "ROMPID", "0B01" },
+                { "TargetFWVer", target }, { "UpdateNXP", "false" }, { "FWType", "1" }, { "CXFWLineNum", lines.Length.ToString() }
+            };
+            for (int i = 0; i < lines.Length; i++)
+                keys["CXFWLine" + i] = lines[i];
+            return keys;
+        }
+
+        /// <summary>Lays the simulated headset's files down anew and reads them.</summary>
+        public static void Headset(bool plugged = true, byte[] chip = null, string chipPid = "0527", bool writeProtect = false,
+            string controller = "1.01.00", bool bootloader = false)
+        {
+            File.WriteAllLines(Path.Combine(Folder, "headset.txt"), new[]
+            {
+                "plugged=" + (plugged ? 1 : 0), "writeprotect=" + (writeProtect ? 1 : 0), "bootloader=" + (bootloader ? 1 : 0), "chippid=" + chipPid
+            });
+            string chipPath = Path.Combine(Folder, "headset-chip.bin");
+            if (chip == null)
+                File.Delete(chipPath);
+            else
+                File.WriteAllBytes(chipPath, chip);
+            File.WriteAllBytes(Path.Combine(Folder, "headset-flash.bin"), System.Text.Encoding.ASCII.GetBytes(controller));
+            SimulatedHeadset.Load();
+        }
+
+        public Page()
+        {
+            FormUpdateFW form = null;
+            ManualResetEvent shown = new ManualResetEvent(false);
+            thread = new Thread(() =>
+            {
+                form = new FormUpdateFW();
+                form.Shown += delegate { shown.Set(); };
+                Application.Run(form);
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(shown.WaitOne(30000), "the page did not open");
+            Form = form;
+        }
+
+        public bool Closed { get { return !thread.IsAlive; } }
+
+        public T Ui<T>(Func<T> read)
+        {
+            return (T)Form.Invoke(read);
+        }
+
+        public void Ui(Action act)
+        {
+            Form.Invoke(act);
+        }
+
+        public Control this[string name]
+        {
+            get { return Ui(() => Form.Controls[name]); }
+        }
+
+        public string Text(string name)
+        {
+            return Ui(() => Form.Controls[name].Text);
+        }
+
+        public bool Shows(string name)
+        {
+            return Ui(() => Form.Controls[name].Visible);
+        }
+
+        public void Click(string button)
+        {
+            Ui(() => ((Button)Form.Controls[button]).PerformClick());
+        }
+
+        /// <summary>Waits until the condition holds on the UI thread, or the page closes.</summary>
+        public void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                if (Closed)
+                    return;
+                if (Ui(condition))
+                    return;
+                Thread.Sleep(100);
+            }
+            Assert.Fail("timed out");
+        }
+
+        public void WaitClosed(int seconds = 30)
+        {
+            Assert.True(thread.Join(seconds * 1000), "the page did not close");
+        }
+
+        public void Dispose()
+        {
+            if (!Closed)
+                Ui(() => Form.Close());
+            thread.Join(10000);
+        }
+    }
+}
