@@ -233,7 +233,7 @@ namespace CustomerFWUCallarioHeadset
                 labelCurFWver.Visible = true;
                 labelCurFWver.Text = Properties.Resources.devicever;
                 labeltargetver.Visible = true;
-                labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString();
+                labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString("X4");
                 labeltargetver.ForeColor = Common.greendarktheme;
                 buttonUpdate.BackgroundImage = Properties.Resources.button_update_normal;
                 buttonUpdate.Enabled = true;
@@ -372,7 +372,7 @@ namespace CustomerFWUCallarioHeadset
                         labelCurFWver.Visible = true;
                         labelCurFWver.Text = Properties.Resources.devicever;
                         labeltargetver.Visible = true;
-                        labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString();
+                        labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString("X4");
                         labeltargetver.ForeColor = Common.greendarktheme;
                         buttonUpdate.BackgroundImage = Properties.Resources.button_update_normal;
                         buttonUpdate.Enabled = true;

@@ -123,9 +123,12 @@ namespace CustomerFWUCallarioHeadset
                 {
                     try
                     {
-                        string plugged;
-                        if (ReadState().TryGetValue("plugged", out plugged) && plugged != pluggedInFile)
-                            SetPlugged(plugged == "1");
+                        lock (Sync)
+                        {
+                            string plugged;
+                            if (ReadState().TryGetValue("plugged", out plugged) && plugged != pluggedInFile)
+                                SetPlugged(plugged == "1");
+                        }
                     }
                     catch (IOException)
                     {

@@ -18,7 +18,6 @@ namespace CustomerFWUCallarioHeadset.Tests
     sealed class Page : IDisposable
     {
         public readonly FormUpdateFW Form;
-        readonly Thread thread;
 
         public static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
@@ -54,9 +53,18 @@ namespace CustomerFWUCallarioHeadset.Tests
             return keys;
         }
 
-        /// <summary>Lays the simulated headset's files down anew and reads them.</summary>
-        public static void Headset(bool plugged = true, byte[] chip = null, string chipPid = "0527", bool writeProtect = false,
+        /// <summary>
+        /// Lays the simulated headset's files down anew, with the loaded package's chip PID, and
+        /// reads them.
+        /// </summary>
+        public static void Headset(bool plugged = true, byte[] chip = null, bool writeProtect = false,
             string controller = "1.01.00", bool bootloader = false)
+        {
+            lock (SimulatedHeadset.Sync)
+                WriteHeadset(plugged, chip, Common.updateInfo.PID, writeProtect, controller, bootloader);
+        }
+
+        static void WriteHeadset(bool plugged, byte[] chip, string chipPid, bool writeProtect, string controller, bool bootloader)
         {
             File.WriteAllLines(Path.Combine(Folder, "headset.txt"), new[]
             {
@@ -71,23 +79,42 @@ namespace CustomerFWUCallarioHeadset.Tests
             SimulatedHeadset.Load();
         }
 
-        public Page()
+        // Mono's WinForms posts every BackgroundWorker's completion to the first UI thread, so all
+        // pages share one UI thread that lives as long as the tests.
+        static readonly Control uiThread = StartUiThread();
+
+        static Control StartUiThread()
         {
-            FormUpdateFW form = null;
-            ManualResetEvent shown = new ManualResetEvent(false);
-            thread = new Thread(() =>
+            Control marshal = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread thread = new Thread(() =>
             {
-                form = new FormUpdateFW();
-                form.Shown += delegate { shown.Set(); };
-                Application.Run(form);
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                Application.Run();
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(shown.WaitOne(30000), "the page did not open");
-            Form = form;
+            ready.WaitOne();
+            return marshal;
         }
 
-        public bool Closed { get { return !thread.IsAlive; } }
+        public Page()
+        {
+            ManualResetEvent shown = new ManualResetEvent(false);
+            Form = (FormUpdateFW)uiThread.Invoke((Func<FormUpdateFW>)(() =>
+            {
+                FormUpdateFW form = new FormUpdateFW();
+                form.Shown += delegate { shown.Set(); };
+                form.Show();
+                return form;
+            }));
+            Assert.True(shown.WaitOne(30000), "the page did not open");
+        }
+
+        public bool Closed { get { return Form.IsDisposed; } }
 
         public T Ui<T>(Func<T> read)
         {
@@ -131,19 +158,20 @@ namespace CustomerFWUCallarioHeadset.Tests
                     return;
                 Thread.Sleep(100);
             }
-            Assert.Fail("timed out");
+            Assert.Fail("timed out: " + string.Join(" | ", Ui(() => Form.Controls.Cast<Control>().Select(c => c.Name + "=" + c.Text + (c.Visible ? "" : "(hidden)") + (c.Enabled ? "" : "(disabled)")).ToArray())));
         }
 
         public void WaitClosed(int seconds = 30)
         {
-            Assert.True(thread.Join(seconds * 1000), "the page did not close");
+            for (int i = 0; i < seconds * 10 && !Closed; i++)
+                Thread.Sleep(100);
+            Assert.True(Closed, "the page did not close");
         }
 
         public void Dispose()
         {
             if (!Closed)
                 Ui(() => Form.Close());
-            thread.Join(10000);
         }
     }
 }
