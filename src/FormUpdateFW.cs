@@ -146,7 +146,7 @@ namespace CustomerFWUCallarioHeadset
                     if (fversion == 2)
                         hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
                     else
-                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
+                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
                     if (hanlde == IntPtr.Zero)
                     {
                         Common.nxpbldevconnected = false;
@@ -460,7 +460,7 @@ namespace CustomerFWUCallarioHeadset
                     if (fversion == 2)
                         hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
                     else
-                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
+                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
                     
                     if (hanlde != IntPtr.Zero)
                     {
@@ -718,7 +718,8 @@ namespace CustomerFWUCallarioHeadset
                 Common.updateInfo.VerSame = false;
                 Common.updateInfo.ActFWVer = 0;
             }
-           
+            // An outdated chip follows the second controller, which then fills 0-70 of the bar.
+            Common.CXFWNeedUpdate = !Common.updateInfo.VerSame;
         }
 
         private void backgroundWorkerCheckVer_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)

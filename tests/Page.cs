@@ -161,6 +161,23 @@ namespace CustomerFWUCallarioHeadset.Tests
             Assert.Fail("timed out: " + string.Join(" | ", Ui(() => Form.Controls.Cast<Control>().Select(c => c.Name + "=" + c.Text + (c.Visible ? "" : "(hidden)") + (c.Enabled ? "" : "(disabled)")).ToArray())));
         }
 
+        /// <summary>Waits for a dialog over the page and answers it.</summary>
+        public Form Answer(DialogResult answer)
+        {
+            Form dialog = null;
+            WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible)) != null);
+            Ui(() => dialog.DialogResult = answer);
+            return dialog;
+        }
+
+        /// <summary>Every text labelUpdateprogress shows from now on.</summary>
+        public List<string> RecordProgress()
+        {
+            List<string> shown = new List<string>();
+            Ui(() => Form.Controls["labelUpdateprogress"].TextChanged += (sender, e) => shown.Add(((Control)sender).Text));
+            return shown;
+        }
+
         public void WaitClosed(int seconds = 30)
         {
             for (int i = 0; i < seconds * 10 && !Closed; i++)
