@@ -21,9 +21,9 @@ namespace CustomerFWUCallarioHeadset
             return BootloaderAnswers() && SimulatedHeadset.IsAttached(vid, pid) ? new IntPtr(3) : IntPtr.Zero;
         }
 
-        static bool BootloaderAnswers()
+        static bool BootloaderAnswers(string request = "")
         {
-            return SimulatedHeadset.Plugged && SimulatedHeadset.InBootloader;
+            return SimulatedHeadset.Plugged && SimulatedHeadset.InBootloader && (request == "" || request != SimulatedHeadset.StopAnswering);
         }
 
         public void CloseDev(IntPtr handle)
@@ -61,7 +61,7 @@ namespace CustomerFWUCallarioHeadset
         {
             lock (SimulatedHeadset.Sync)
             {
-                if (!BootloaderAnswers())
+                if (!BootloaderAnswers(request == ERASE ? "erase" : ""))
                     return false;
                 if (request == STATUS)
                 {
@@ -83,7 +83,7 @@ namespace CustomerFWUCallarioHeadset
         {
             lock (SimulatedHeadset.Sync)
             {
-                if (!BootloaderAnswers() || (request != WRITE && request != VERIFY))
+                if (!BootloaderAnswers(request == WRITE ? "write" : "verify") || (request != WRITE && request != VERIFY))
                     return false;
                 lastOk = length > 0 && value + length - 1 == index;
                 for (int i = 0; lastOk && i < length; i++)

@@ -4,8 +4,11 @@
 // The headset keeps its state in files beside the program, read at start and written on every
 // change, so what was written stays for the next run:
 //   headset.txt        key=value lines: plugged, writeprotect, bootloader,
-//                      ignorebootloaderrequest, edition, and the ids chipvid, chippid, romvid,
-//                      rompid, controllervid, controllerpid, bootloadervid, bootloaderpid.
+//                      ignorebootloaderrequest, stopanswering (erase, write or verify: the
+//                      bootloader stops answering those requests), exitdelay (milliseconds the
+//                      controller takes to come back after leaving its bootloader), edition,
+//                      and the ids chipvid, chippid, romvid, rompid, controllervid,
+//                      controllerpid, bootloadervid, bootloaderpid.
 //                      Changing "plugged" while the program runs plugs or unplugs the headset.
 //   headset-chip.bin   the audio chip's memory: the image last written. Without it the chip
 //                      has no firmware and shows under its ROM ids.
@@ -30,7 +33,8 @@ namespace CustomerFWUCallarioHeadset
     {
         public static readonly object Sync = new object();
         public static bool Plugged, WriteProtect, InBootloader, IgnoreBootloaderRequest;
-        public static int Edition;
+        public static int Edition, ExitDelay;
+        public static string StopAnswering;
         public static string ChipVid, ChipPid, RomVid, RomPid, ControllerVid, ControllerPid, BootloaderVid, BootloaderPid;
         /// <summary>The chip's memory, or null when nothing was written.</summary>
         public static byte[] Chip;
@@ -38,7 +42,7 @@ namespace CustomerFWUCallarioHeadset
         // The chip shows its running ids only from the plug-in after a write.
         static bool chipRunning;
         static string pluggedInFile;
-        static System.Threading.Timer watcher;
+        static System.Threading.Timer watcher, restart;
 
         static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
         static string StatePath { get { return Path.Combine(Folder, "headset.txt"); } }
@@ -65,6 +69,8 @@ namespace CustomerFWUCallarioHeadset
                 WriteProtect = get("writeprotect", "1") == "1";
                 InBootloader = get("bootloader", "0") == "1";
                 IgnoreBootloaderRequest = get("ignorebootloaderrequest", "0") == "1";
+                StopAnswering = get("stopanswering", "");
+                ExitDelay = int.Parse(get("exitdelay", "0"));
                 Edition = int.Parse(get("edition", "0"));
                 ChipVid = get("chipvid", "1209");
                 ChipPid = get("chippid", "0527");
@@ -98,7 +104,7 @@ namespace CustomerFWUCallarioHeadset
                 {
                     "plugged=" + pluggedInFile, "writeprotect=" + (WriteProtect ? 1 : 0),
                     "bootloader=" + (InBootloader ? 1 : 0), "ignorebootloaderrequest=" + (IgnoreBootloaderRequest ? 1 : 0),
-                    "edition=" + Edition, "chipvid=" + ChipVid, "chippid=" + ChipPid, "romvid=" + RomVid, "rompid=" + RomPid,
+                    "stopanswering=" + StopAnswering, "exitdelay=" + ExitDelay, "edition=" + Edition, "chipvid=" + ChipVid, "chippid=" + ChipPid, "romvid=" + RomVid, "rompid=" + RomPid,
                     "controllervid=" + ControllerVid, "controllerpid=" + ControllerPid,
                     "bootloadervid=" + BootloaderVid, "bootloaderpid=" + BootloaderPid
                 });
@@ -185,7 +191,7 @@ namespace CustomerFWUCallarioHeadset
             }
         }
 
-        /// <summary>The bootloader leaves and the controller arrives running.</summary>
+        /// <summary>The bootloader leaves and, after ExitDelay, the controller arrives running.</summary>
         public static void ExitBootloader()
         {
             lock (Sync)
@@ -195,7 +201,11 @@ namespace CustomerFWUCallarioHeadset
                 DeviceNotification.Deliver(BootloaderVid, BootloaderPid, false);
                 InBootloader = false;
                 Save();
-                DeviceNotification.Deliver(ControllerVid, ControllerPid, true);
+                restart = new System.Threading.Timer(delegate
+                {
+                    lock (Sync)
+                        DeviceNotification.Deliver(ControllerVid, ControllerPid, true);
+                }, null, ExitDelay, Timeout.Infinite);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -11,9 +10,6 @@ namespace CustomerFWUCallarioHeadset.Tests
     /// <summary>The second controller's update through its bootloader, with the sample package.</summary>
     public class NxpTests
     {
-        static readonly byte[] SampleChip = Encoding.ASCII.GetBytes("0105\r\n0000 1F8B 0800 0000 0000 02FF 4B4C 4A4E\r\n"
-            + "0010 4953 2C2E 0100 C241 2426 0800 0000\r\n0020 0000 0000 0000 0000 0000 0000 0000\r\n");
-
         static bool Offered(Page page)
         {
             return page.Text("labelPromptMessage") == Properties.Resources.anupdaterequired && page.Form.Controls["buttonUpdate"].Enabled;
@@ -46,7 +42,7 @@ namespace CustomerFWUCallarioHeadset.Tests
         public void OutdatedControllerIsOfferedBeforeCurrentChip()
         {
             Page.Load();
-            Page.Headset(chip: SampleChip, controller: "1.01.00");
+            Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
                 page.WaitFor(() => Offered(page));
@@ -69,7 +65,7 @@ namespace CustomerFWUCallarioHeadset.Tests
                 Assert.Equal(Enumerable.Range(0x10, 16).Select(b => (byte)b), Flash(0x10, 16));
                 Assert.Equal("1.02.00", SimulatedHeadset.ControllerVersion());
                 Assert.False(SimulatedHeadset.InBootloader);
-                Assert.Equal(SampleChip, SimulatedHeadset.Chip);
+                Assert.Equal(Page.SampleChip, SimulatedHeadset.Chip);
                 List<int> percent = progress.Select(text => int.Parse(text.TrimEnd('%'))).ToList();
                 Assert.True(percent.Zip(percent.Skip(1), (a, b) => a <= b).All(forward => forward), string.Join(" ", progress));
                 Assert.Contains(10, percent);
@@ -87,7 +83,7 @@ namespace CustomerFWUCallarioHeadset.Tests
         public void ControllerAloneIsWrittenWhenTheChipIsCurrent()
         {
             Page.Load();
-            Page.Headset(chip: SampleChip, controller: "1.01.00");
+            Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
                 page.WaitFor(() => Offered(page));
@@ -102,7 +98,7 @@ namespace CustomerFWUCallarioHeadset.Tests
         public void ControllerArrivingInItsBootloaderIsOfferedAndUpdated()
         {
             Page.Load();
-            Page.Headset(plugged: false, chip: SampleChip, controller: "", bootloader: true);
+            Page.Headset(plugged: false, chip: Page.SampleChip, controller: "", bootloader: true);
             using (Page page = new Page())
             {
                 SimulatedHeadset.SetPlugged(true);
@@ -121,14 +117,14 @@ namespace CustomerFWUCallarioHeadset.Tests
         {
             LoadHex(8, ":020000040000FA", ":140100000102030405060708090A0B0C0D0E0F1011121314A6",
                 ":04011400151617186D", ":0400000500000000F7", ":0401FC00A1A2A3A4E5", ":00000001FF");
-            Page.Headset(chip: SampleChip, controller: "1.01.00");
+            Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             Array.Copy(Enumerable.Repeat((byte)0x00, 0x400).ToArray(), 0, SimulatedHeadset.Flash, 7, 0x400);
             using (Page page = new Page())
             {
                 page.WaitFor(() => Offered(page));
                 page.Click("buttonUpdate");
                 page.WaitFor(() => Flash(0x1FC, 4).SequenceEqual(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4 }) && !SimulatedHeadset.InBootloader);
-                string packets = (string)typeof(FormUpdateFW).GetField("m_strFormattedData", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(page.Form);
+                string packets = page.Field<string>("m_strFormattedData");
                 Assert.Equal(new[] { "0801000107", "080108010F", "0401100113", "0401140117", "0401FC01FF" },
                     packets.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries).Select(packet => packet.Substring(0, 10)));
                 Assert.Equal(Enumerable.Range(1, 24).Select(b => (byte)b), Flash(0x100, 24));
@@ -142,13 +138,12 @@ namespace CustomerFWUCallarioHeadset.Tests
         public void VerifyThatDiffersFailsTheUpdate()
         {
             LoadHex(64, ":0401000001020304F2", ":0401000011121314A2", ":00000001FF");
-            Page.Headset(chip: SampleChip, controller: "1.01.00");
+            Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
                 page.WaitFor(() => Offered(page));
                 page.Click("buttonUpdate");
-                Form dialog = page.Answer(DialogResult.Cancel);
-                Assert.Equal(page.Text("labelHeader"), dialog.Text);
+                Assert.Equal(Properties.Resources.headsetupdatefail, page.Answer(DialogResult.Cancel));
                 page.WaitFor(() => page.Form.Controls["labelUpdateInfor"].Text == Properties.Resources.updatefailnoretry);
             }
         }
@@ -157,12 +152,12 @@ namespace CustomerFWUCallarioHeadset.Tests
         public void EmptyImageFailsBeforeAnythingIsErased()
         {
             LoadHex(64);
-            Page.Headset(chip: SampleChip, controller: "1.01.00");
+            Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
                 page.WaitFor(() => Offered(page));
                 page.Click("buttonUpdate");
-                page.Answer(DialogResult.OK);
+                Assert.Equal("FW Data Corrupt!", page.Answer(DialogResult.OK));
                 page.WaitFor(() => page.Form.Controls["buttonCancel"].Enabled);
                 Assert.Equal("1.01.00", SimulatedHeadset.ControllerVersion());
                 Assert.True(SimulatedHeadset.InBootloader);

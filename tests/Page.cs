@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,11 +35,16 @@ namespace CustomerFWUCallarioHeadset.Tests
                         writer.AddResource(key.Key, key.Value);
                 }
             }
-            Common.synapse = false;
-            Common.NextPage = PageIndex.Close;
+            // As at a fresh start of the program.
+            Common.synapse = Common.deviceconnected = Common.romdevconnected = Common.nxpdevconnected = Common.nxpbldevconnected = false;
             Common.NXPFWNeedUpdate = Common.CXFWNeedUpdate = false;
+            Common.NextPage = PageIndex.Close;
             Program.LoadPackage(path);
         }
+
+        /// <summary>The sample package's chip image as the page extracts it.</summary>
+        public static readonly byte[] SampleChip = System.Text.Encoding.ASCII.GetBytes("0105\r\n0000 1F8B 0800 0000 0000 02FF 4B4C 4A4E\r\n"
+            + "0010 4953 2C2E 0100 C241 2426 0800 0000\r\n0020 0000 0000 0000 0000 0000 0000 0000\r\n");
 
         /// <summary>A package for the chip alone, with text image lines.</summary>
         public static Dictionary<string, object> ChipPackage(string pid, string target, params string[] lines)
@@ -58,18 +64,18 @@ namespace CustomerFWUCallarioHeadset.Tests
         /// reads them.
         /// </summary>
         public static void Headset(bool plugged = true, byte[] chip = null, bool writeProtect = false,
-            string controller = "1.01.00", bool bootloader = false)
+            string controller = "1.01.00", bool bootloader = false, params string[] settings)
         {
             lock (SimulatedHeadset.Sync)
-                WriteHeadset(plugged, chip, Common.updateInfo.PID, writeProtect, controller, bootloader);
+                WriteHeadset(plugged, chip, Common.updateInfo.PID, writeProtect, controller, bootloader, settings);
         }
 
-        static void WriteHeadset(bool plugged, byte[] chip, string chipPid, bool writeProtect, string controller, bool bootloader)
+        static void WriteHeadset(bool plugged, byte[] chip, string chipPid, bool writeProtect, string controller, bool bootloader, string[] settings)
         {
             File.WriteAllLines(Path.Combine(Folder, "headset.txt"), new[]
             {
                 "plugged=" + (plugged ? 1 : 0), "writeprotect=" + (writeProtect ? 1 : 0), "bootloader=" + (bootloader ? 1 : 0), "chippid=" + chipPid
-            });
+            }.Concat(settings));
             string chipPath = Path.Combine(Folder, "headset-chip.bin");
             if (chip == null)
                 File.Delete(chipPath);
@@ -161,13 +167,21 @@ namespace CustomerFWUCallarioHeadset.Tests
             Assert.Fail("timed out: " + string.Join(" | ", Ui(() => Form.Controls.Cast<Control>().Select(c => c.Name + "=" + c.Text + (c.Visible ? "" : "(hidden)") + (c.Enabled ? "" : "(disabled)")).ToArray())));
         }
 
-        /// <summary>Waits for a dialog over the page and answers it.</summary>
-        public Form Answer(DialogResult answer)
+        /// <summary>Waits for a message box over the page, answers it and returns its text.</summary>
+        public string Answer(DialogResult answer, int seconds = 30)
         {
             Form dialog = null;
-            WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible)) != null);
+            WaitFor(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != Form && form.Visible)) != null, seconds);
+            Assert.NotNull(dialog);
+            string text = (string)dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
             Ui(() => dialog.DialogResult = answer);
-            return dialog;
+            return text;
+        }
+
+        /// <summary>One of the page's private fields, such as a timer.</summary>
+        public T Field<T>(string name)
+        {
+            return (T)typeof(FormUpdateFW).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
         }
 
         /// <summary>Every text labelUpdateprogress shows from now on.</summary>
