@@ -21,11 +21,6 @@ namespace CustomerFWUCallarioHeadset.Tests
             return System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase + name;
         }
 
-        static bool Offered(Page page)
-        {
-            return page.Text("labelPromptMessage") == Properties.Resources.anupdaterequired && page.Form.Controls["buttonUpdate"].Enabled;
-        }
-
         static void Reconnect(Page page)
         {
             SimulatedHeadset.SetPlugged(false);
@@ -48,7 +43,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Image(version, "AA BB"));
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 Assert.Equal(Properties.Resources.devicever + version, page.Text("labelCurFWver"));
                 Assert.Equal(Properties.Resources.newver + target, page.Text("labeltargetver"));
             }
@@ -75,7 +70,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Load(Page.ChipPackage("0510", "0105", "0105", "AA BB"));
             Page.Headset(chip: Image("0105", "CC DD"));
             using (Page page = new Page())
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
         }
 
         [Fact]
@@ -85,7 +80,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Image("0104"));
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 HashSet<string> percentages = new HashSet<string>();
                 page.WaitFor(() =>
@@ -113,7 +108,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: new byte[] { 0x01, 0x04 });
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 page.WaitFor(() => page.Form.Controls["labelPromptMessage"].Text == Properties.Resources.reconnectdongle);
                 byte[] image = { 0x01, 0x05, 0xAA, 0xBB, 0xCC, 0xDD };
@@ -130,7 +125,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Image("0104"), writeProtect: true);
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 page.WaitFor(() => page.Form.Controls["labelremovethenconn"].Visible);
                 Assert.Equal(Properties.Resources.reconnectheadset, page.Text("labelremovethenconn"));
@@ -146,7 +141,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: null);
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 Assert.Equal(Properties.Resources.devicever, page.Text("labelCurFWver"));
                 Assert.Equal(Properties.Resources.newver + "0105", page.Text("labeltargetver"));
                 page.Click("buttonUpdate");

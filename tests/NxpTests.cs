@@ -10,11 +10,6 @@ namespace CustomerFWUCallarioHeadset.Tests
     /// <summary>The second controller's update through its bootloader, with the sample package.</summary>
     public class NxpTests
     {
-        static bool Offered(Page page)
-        {
-            return page.Text("labelPromptMessage") == Properties.Resources.anupdaterequired && page.Form.Controls["buttonUpdate"].Enabled;
-        }
-
         static byte[] Flash(int address, int length)
         {
             return SimulatedHeadset.Flash.Skip(address).Take(length).ToArray();
@@ -45,7 +40,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 Assert.Equal(Properties.Resources.devicever + "1.01.00.0105", page.Text("labelCurFWver"));
             }
         }
@@ -57,7 +52,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Encoding.ASCII.GetBytes("0104\r\n"), writeProtect: true, controller: "1.01.00");
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 List<string> progress = page.RecordProgress();
                 page.Click("buttonUpdate");
                 page.WaitFor(() => page.Form.Controls["labelremovethenconn"].Visible);
@@ -86,7 +81,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 page.WaitClosed();
                 Assert.Equal(PageIndex.FormCongratulation, Common.NextPage);
@@ -102,7 +97,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             using (Page page = new Page())
             {
                 SimulatedHeadset.SetPlugged(true);
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 Assert.Equal(Properties.Resources.newver + "1.02.00", page.Text("labeltargetver"));
                 page.Click("buttonUpdate");
                 page.WaitClosed();
@@ -121,7 +116,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Array.Copy(Enumerable.Repeat((byte)0x00, 0x400).ToArray(), 0, SimulatedHeadset.Flash, 7, 0x400);
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 page.WaitFor(() => Flash(0x1FC, 4).SequenceEqual(new byte[] { 0xA1, 0xA2, 0xA3, 0xA4 }) && !SimulatedHeadset.InBootloader);
                 string packets = page.Field<string>("m_strFormattedData");
@@ -141,7 +136,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 Assert.Equal(Properties.Resources.headsetupdatefail, page.Answer(DialogResult.Cancel));
                 page.WaitFor(() => page.Form.Controls["labelUpdateInfor"].Text == Properties.Resources.updatefailnoretry);
@@ -155,7 +150,7 @@ namespace CustomerFWUCallarioHeadset.Tests
             Page.Headset(chip: Page.SampleChip, controller: "1.01.00");
             using (Page page = new Page())
             {
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
                 page.Click("buttonUpdate");
                 Assert.Equal("FW Data Corrupt!", page.Answer(DialogResult.OK));
                 page.WaitFor(() => page.Form.Controls["buttonCancel"].Enabled);

@@ -147,6 +147,12 @@ namespace CustomerFWUCallarioHeadset.Tests
             return Ui(() => Form.Controls[name].Visible);
         }
 
+        /// <summary>The page offers the update: "an update is required" and Update enabled.</summary>
+        public bool Offered()
+        {
+            return Text("labelPromptMessage") == Properties.Resources.anupdaterequired && this["buttonUpdate"].Enabled;
+        }
+
         public void Click(string button)
         {
             Ui(() => ((Button)Form.Controls[button]).PerformClick());

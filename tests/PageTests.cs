@@ -13,15 +13,10 @@ namespace CustomerFWUCallarioHeadset.Tests
     /// <summary>Plugging, failures and retry, timers, cancel, the start's switches and the window.</summary>
     public class PageTests
     {
-        static bool Offered(Page page)
-        {
-            return page.Text("labelPromptMessage") == Properties.Resources.anupdaterequired && page.Form.Controls["buttonUpdate"].Enabled;
-        }
-
         static Page OfferedPage()
         {
             Page page = new Page();
-            page.WaitFor(() => Offered(page));
+            page.WaitFor(() => page.Offered());
             return page;
         }
 
@@ -51,7 +46,7 @@ namespace CustomerFWUCallarioHeadset.Tests
                 Assert.False(page["buttonUpdate"].Enabled);
                 Assert.Equal(Common.greendarktheme, page["labelpluginDevice"].ForeColor);
                 SimulatedHeadset.SetPlugged(true);
-                page.WaitFor(() => Offered(page));
+                page.WaitFor(() => page.Offered());
             }
         }
 
