@@ -28,6 +28,12 @@ namespace CustomerFWUCallarioHeadset.Tests
             return OfferedPage();
         }
 
+        /// <summary>Raises a control's mouse event as the pointer would.</summary>
+        static void Raise(Page page, Control control, string method, EventArgs args)
+        {
+            page.Ui(() => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args }));
+        }
+
         static void Unplug(Page page)
         {
             SimulatedHeadset.SetPlugged(false);
@@ -247,16 +253,14 @@ namespace CustomerFWUCallarioHeadset.Tests
             {
                 Control header = page["labelHeader"];
                 Button update = (Button)page["buttonUpdate"];
-                Func<string, object[], object> raise = (name, args) =>
-                    page.Ui(() => typeof(Control).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(args.Length == 1 && args[0] is EventArgs && !(args[0] is MouseEventArgs) ? (object)update : header, args));
                 Point start = page.Ui(() => page.Form.Location);
-                raise("OnMouseDown", new object[] { new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0) });
-                raise("OnMouseMove", new object[] { new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0) });
+                Raise(page, header, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+                Raise(page, header, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 40, 30, 0));
                 Assert.Equal(new Point(start.X + 30, start.Y + 20), page.Ui(() => page.Form.Location));
                 Image normal = page.Ui(() => update.BackgroundImage);
-                raise("OnMouseEnter", new object[] { EventArgs.Empty });
+                Raise(page, update, "OnMouseEnter", EventArgs.Empty);
                 Image hover = page.Ui(() => update.BackgroundImage);
-                raise("OnMouseLeave", new object[] { EventArgs.Empty });
+                Raise(page, update, "OnMouseLeave", EventArgs.Empty);
                 Assert.NotSame(normal, hover);
                 Assert.NotSame(hover, page.Ui(() => update.BackgroundImage));
             }
