@@ -599,7 +599,7 @@ namespace CustomerFWUCallarioHeadset
                     //read ver
                     i = 0;
                     // Empty, "0" and "0.00.00" all count as no answer yet, and the version is read
-                    // again.
+                    // again a second later, up to 15 times.
                     while ((strNXPFWVer == "" || strNXPFWVer == "0.00.00" || strNXPFWVer == "0") && i < 15)
                     {
                         strNXPFWVer = nxpdevice.GetDevFWVer(hanlde, true);
@@ -631,7 +631,7 @@ namespace CustomerFWUCallarioHeadset
                             }
 
                         }
-                        if (strNXPFWVer == "")
+                        if (strNXPFWVer == "" || strNXPFWVer == "0.00.00" || strNXPFWVer == "0")
                         {
                             nxpdevice.Delay(1000);
                             i++;
@@ -831,7 +831,7 @@ namespace CustomerFWUCallarioHeadset
                         this.Close();
                         return;
                     }
-                    if (Common.updateInfo.PID == "0521" || Common.updateInfo.PID == "0526" || Common.updateInfo.PID == "0527")
+                    if (Common.updateInfo.PID == "0521" || Common.updateInfo.PID == "0526" || Common.updateInfo.PID == "0527" || Common.updateInfo.PID == "0529")
                     {
                         labelremovethenconn.Visible = false;
                         this.BackgroundImage = Properties.Resources.connheadset;
@@ -974,6 +974,7 @@ namespace CustomerFWUCallarioHeadset
                     }
 
                     nxpdevice.EnterDevMode(hanlde, 1);
+                    nxpdevice.CloseDev(hanlde);
                     
                     // timerblentersuccess checks after 20 s whether the running controller is
                     // still present. timerbllistener reports after 50 s if no bootloader appeared.
@@ -1026,6 +1027,7 @@ namespace CustomerFWUCallarioHeadset
         public void ProgramCXFW(object verifyonly) 
         {
             string path;
+            result = false;
 
             if (Common.updateInfo.FWType == 1)
                 path = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "CXFW.ptc";
@@ -1824,9 +1826,9 @@ namespace CustomerFWUCallarioHeadset
                     if (erasefail)
                         break;
                 }
-                // A loop that runs to its bound leaves _t above m_uAddressEnd, and that is what
+                // A loop that runs to its bound leaves _t above m_uAddressEnd + 1, and that is what
                 // marks the erase as passed.
-                if (_t >= m_uAddressEnd)
+                if (_t > m_uAddressEnd + 1)
                 {
                     backgroundWorkerEraseFlash.ReportProgress(100);
                     e.Result = eState.STATE_ERASING_FLASH_PASS;
@@ -1941,7 +1943,7 @@ namespace CustomerFWUCallarioHeadset
                     else if ((eState)e.Result == eState.STATE_WAITING_BOOTLOADER)
                     {
                         string updatefailstr;
-                        if (Common.updateInfo.PID == "0521" || Common.updateInfo.PID == "0526" || Common.updateInfo.PID == "0527")//Nirvana
+                        if (Common.updateInfo.PID == "0521" || Common.updateInfo.PID == "0526" || Common.updateInfo.PID == "0527" || Common.updateInfo.PID == "0529")//Nirvana
                         {
                             updatefailstr = Properties.Resources.headsetupdatefail;
                         }
@@ -2852,6 +2854,7 @@ namespace CustomerFWUCallarioHeadset
                     return;
                 }
                 nxpdevice.EnterDevMode(hanlde, 1);
+                nxpdevice.CloseDev(hanlde);
 
                 timerbllistener.Enabled = true;
                 timerbllistener.Start();

@@ -45,6 +45,19 @@ namespace CustomerFWUCallarioHeadset.Tests
             }
         }
 
+        // "0" is no answer: it is read again a second apart, 15 times, and the check goes on.
+        [Fact]
+        public void ControllerAnsweringZeroEndsTheCheck()
+        {
+            Page.Load();
+            Page.Headset(chip: Encoding.ASCII.GetBytes("0104\r\n"), controller: "0");
+            using (Page page = new Page())
+            {
+                page.WaitFor(() => page.Offered(), 40);
+                Assert.Equal(Properties.Resources.devicever + "0.0104", page.Text("labelCurFWver"));
+            }
+        }
+
         [Fact]
         public void ControllerThenOutdatedChipAreWrittenAndFinish()
         {
