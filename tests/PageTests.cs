@@ -159,7 +159,8 @@ namespace CustomerFWUCallarioHeadset.Tests
                 page.Ui(() => enterCheck.Interval = 300);
                 page.Click("buttonUpdate");
                 Assert.Equal(Properties.Resources.closesynapseandotherapp, page.Answer(DialogResult.OK));
-                Assert.Equal(2000, page.Ui(() => enterCheck.Interval));
+                // The tick sets the interval after its message box has closed.
+                page.WaitFor(() => enterCheck.Interval == 2000, 5);
                 SimulatedHeadset.IgnoreBootloaderRequest = false;
                 Assert.Equal(Properties.Resources.closesynapseandotherapp, page.Answer(DialogResult.OK));
                 page.WaitClosed();
