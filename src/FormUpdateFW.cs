@@ -142,12 +142,12 @@ namespace CustomerFWUCallarioHeadset
                 {
                     Common.nxpdevconnected = false;
                     float fversion = 1;
-                    IntPtr hanlde = IntPtr.Zero;
+                    IntPtr handle = IntPtr.Zero;
                     if (fversion == 2)
-                        hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
+                        handle = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
                     else
-                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
-                    if (hanlde == IntPtr.Zero)
+                        handle = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
+                    if (handle == IntPtr.Zero)
                     {
                         Common.nxpbldevconnected = false;
                     }
@@ -156,7 +156,7 @@ namespace CustomerFWUCallarioHeadset
                         Common.nxpbldevconnected = true;
                     }
                     // The probe handle is closed at once; later stages open their own.
-                    nxpdevice.CloseDev(hanlde);
+                    nxpdevice.CloseDev(handle);
                 }
             }
             if (device.IsExist(Convert.ToUInt32(Common.updateInfo.VID, 16), Convert.ToUInt32(Common.updateInfo.PID, 16)))
@@ -455,17 +455,17 @@ namespace CustomerFWUCallarioHeadset
                     // treating it as connected.
                     System.Threading.Thread.Sleep(1000);
 
-                    IntPtr hanlde = IntPtr.Zero;
+                    IntPtr handle = IntPtr.Zero;
                     float fversion = 1;
                     if (fversion == 2)
-                        hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
+                        handle = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion, 12, 91, 0, 0);
                     else
-                        hanlde = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
+                        handle = nxpdevice.OpenBootloader(Convert.ToUInt32(Common.updateInfo.NXPBLVID, 16), Convert.ToUInt32(Common.updateInfo.NXPBLPID, 16), Convert.ToUInt16(Common.updateInfo.NXPPID, 16), fversion);
                     
-                    if (hanlde != IntPtr.Zero)
+                    if (handle != IntPtr.Zero)
                     {
-                        nxpdevice.CloseDev(hanlde);
-                        hanlde = IntPtr.Zero;
+                        nxpdevice.CloseDev(handle);
+                        handle = IntPtr.Zero;
                         Common.nxpbldevconnected = true;
                         Common.NXPFWNeedUpdate = true;
 
@@ -568,7 +568,7 @@ namespace CustomerFWUCallarioHeadset
             int i = 0;
             e.Result = 0;
             //check NXP
-            IntPtr hanlde = IntPtr.Zero;
+            IntPtr handle = IntPtr.Zero;
             if (Common.updateInfo.UpdateNXP == true && Common.nxpdevconnected)
             {
                 // Opening is tried up to 100 times, one second apart. After the hundredth failure
@@ -576,9 +576,9 @@ namespace CustomerFWUCallarioHeadset
                 do
                 {
                     i++;
-                    hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
+                    handle = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
 
-                    if (hanlde == IntPtr.Zero)
+                    if (handle == IntPtr.Zero)
                     {
                         if (i == 100) 
                         {
@@ -591,10 +591,10 @@ namespace CustomerFWUCallarioHeadset
                         }
                     }
                 }
-                while (hanlde == IntPtr.Zero);
+                while (handle == IntPtr.Zero);
 
                 string strNXPFWVer = "";
-                if (hanlde != IntPtr.Zero)
+                if (handle != IntPtr.Zero)
                 {
                     //read ver
                     i = 0;
@@ -602,7 +602,7 @@ namespace CustomerFWUCallarioHeadset
                     // again a second later, up to 15 times.
                     while ((strNXPFWVer == "" || strNXPFWVer == "0.00.00" || strNXPFWVer == "0") && i < 15)
                     {
-                        strNXPFWVer = nxpdevice.GetDevFWVer(hanlde, true);
+                        strNXPFWVer = nxpdevice.GetDevFWVer(handle, true);
                         if (strNXPFWVer != "" && strNXPFWVer != "0.00.00" && strNXPFWVer != "0")
                         {
                             Common.updateInfo.ActNXPFWVer = strNXPFWVer;
@@ -638,9 +638,9 @@ namespace CustomerFWUCallarioHeadset
                         }
                     }
                     // An edition that cannot be read falls back to 0.
-                    if (!nxpdevice.GetEID(hanlde, ref Common.devedition))
+                    if (!nxpdevice.GetEID(handle, ref Common.devedition))
                         Common.devedition = 0;
-                    nxpdevice.CloseDev(hanlde);
+                    nxpdevice.CloseDev(handle);
                 }
             }
             else if (Common.updateInfo.UpdateNXP == true && Common.nxpbldevconnected)
@@ -967,14 +967,14 @@ namespace CustomerFWUCallarioHeadset
                 // processing.
                 if (Common.nxpdevconnected == true)
                 {
-                    IntPtr hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
-                    if (hanlde == IntPtr.Zero)
+                    IntPtr handle = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
+                    if (handle == IntPtr.Zero)
                     {
                         return;
                     }
 
-                    nxpdevice.EnterDevMode(hanlde, 1);
-                    nxpdevice.CloseDev(hanlde);
+                    nxpdevice.EnterDevMode(handle, 1);
+                    nxpdevice.CloseDev(handle);
                     
                     // timerblentersuccess checks after 20 s whether the running controller is
                     // still present. timerbllistener reports after 50 s if no bootloader appeared.
@@ -2848,13 +2848,13 @@ namespace CustomerFWUCallarioHeadset
                 timerblentersuccess.Enabled = false;
                 MessageBox.Show(Properties.Resources.closesynapseandotherapp);
                 curstate = eState.STATE_ENTER_BL;
-                IntPtr hanlde = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
-                if (hanlde == IntPtr.Zero)
+                IntPtr handle = nxpdevice.OpenDev(Convert.ToUInt32(Common.updateInfo.NXPVID, 16), Convert.ToUInt32(Common.updateInfo.NXPPID, 16), 0, 0, 4, 91, 0, 0);
+                if (handle == IntPtr.Zero)
                 {
                     return;
                 }
-                nxpdevice.EnterDevMode(hanlde, 1);
-                nxpdevice.CloseDev(hanlde);
+                nxpdevice.EnterDevMode(handle, 1);
+                nxpdevice.CloseDev(handle);
 
                 timerbllistener.Enabled = true;
                 timerbllistener.Start();
