@@ -182,8 +182,7 @@ namespace CustomerFWUCallarioHeadset
             {
                 if ((Common.updateInfo.UpdateNXP == false && !Common.deviceconnected) || (Common.updateInfo.UpdateNXP == true && (!Common.nxpdevconnected || !Common.deviceconnected)))
                 {
-                    int procid = Process.GetCurrentProcess().Id;
-                    Process.GetProcessById(procid).Kill();
+                    Process.GetCurrentProcess().Kill();
                     return;
                 }
             }
@@ -749,7 +748,6 @@ namespace CustomerFWUCallarioHeadset
                 }
                 else
                 {
-                    labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString();
                     labeltargetver.Text = Properties.Resources.newver + Common.updateInfo.TargetFWVer.ToString("X4");
                 }
 
@@ -763,7 +761,6 @@ namespace CustomerFWUCallarioHeadset
                 }
                 else
                 {
-                    labelCurFWver.Text = Properties.Resources.devicever + Common.updateInfo.ActFWVer.ToString();
                     labelCurFWver.Text = Properties.Resources.devicever + Common.updateInfo.ActFWVer.ToString("X4");
                 }
                 // An outdated second controller is offered first and the method returns early. The
@@ -896,8 +893,7 @@ namespace CustomerFWUCallarioHeadset
                 FileStream fs = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "CXFW.ptc", FileMode.Create);
                 StreamWriter sw = new StreamWriter(fs);
                 ResourceSet rsetDevice = new ResourceSet(Common.resfile);
-                long cxLine = 0;
-                cxLine = Convert.ToInt64(rsetDevice.GetObject("CXFWLineNum"));
+                long cxLine = Convert.ToInt64(rsetDevice.GetObject("CXFWLineNum"));
                 for (int i = 0; i < cxLine; i++)
                 {
                     // Each line is trimmed and ended with "\r\n", so the file's line endings do
@@ -916,11 +912,9 @@ namespace CustomerFWUCallarioHeadset
                 FileStream fs = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "CXFW.sfs", FileMode.Create);
                 BinaryWriter bw = new BinaryWriter(fs);
                 ResourceSet rsetDevice = new ResourceSet(Common.resfile);
-                long filesize = 0;
-                filesize = Convert.ToInt64(rsetDevice.GetObject("CXFileSize"));
+                long filesize = Convert.ToInt64(rsetDevice.GetObject("CXFileSize"));
                 long readsize = 0;
                 int i = 0;
-                int j = 0;
                 // Whole sectors are appended until at least CXFileSize bytes are written, so the
                 // file is as long as the sectors together. A size of 1000 with 512-byte sectors
                 // gives 1024 bytes.
@@ -929,7 +923,6 @@ namespace CustomerFWUCallarioHeadset
                     byte[] bytes = (byte[])rsetDevice.GetObject("CXFWSector" + i++.ToString());
                     readsize += bytes.Length;
                     bw.Write(bytes);
-                    j++;
                 }
 
                 bw.Close();
@@ -1043,8 +1036,7 @@ namespace CustomerFWUCallarioHeadset
                     FileStream fs = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "CXFW.ptc", FileMode.Create);
                     StreamWriter sw = new StreamWriter(fs);
                     ResourceSet rsetDevice = new ResourceSet(Common.resfile);
-                    long cxLine = 0;
-                    cxLine = Convert.ToInt64(rsetDevice.GetObject("CXFWLineNum"));
+                    long cxLine = Convert.ToInt64(rsetDevice.GetObject("CXFWLineNum"));
                     for (int i = 0; i < cxLine; i++)
                     {
                         string stringLine = rsetDevice.GetObject("CXFWLine" + i.ToString()).ToString().Trim();
@@ -1061,17 +1053,14 @@ namespace CustomerFWUCallarioHeadset
                     FileStream fs = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "CXFW.sfs", FileMode.Create);
                     BinaryWriter bw = new BinaryWriter(fs);
                     ResourceSet rsetDevice = new ResourceSet(Common.resfile);
-                    long filesize = 0;
-                    filesize = Convert.ToInt64(rsetDevice.GetObject("CXFileSize"));
+                    long filesize = Convert.ToInt64(rsetDevice.GetObject("CXFileSize"));
                     long readsize = 0;
                     int i = 0;
-                    int j = 0;
                     while (readsize < filesize)
                     {
                         byte[] bytes = (byte[])rsetDevice.GetObject("CXFWSector" + i++.ToString());
                         readsize += bytes.Length;
                         bw.Write(bytes);
-                        j++;
                     }
 
                     bw.Close();
@@ -1177,7 +1166,6 @@ namespace CustomerFWUCallarioHeadset
                     }
                     else
                     {
-                        labelCurFWver.Text = Properties.Resources.devicever + Common.updateInfo.ActFWVer.ToString();
                         labelCurFWver.Text = Properties.Resources.devicever + Common.updateInfo.ActFWVer.ToString("X4");
                     }
                     Application.DoEvents();
@@ -1357,12 +1345,6 @@ namespace CustomerFWUCallarioHeadset
             buttonCancel.Location = new Point(buttonUpdate.Location.X - Common.wspacebutton - (buttonCancel.Width), buttonUpdate.Location.Y);
         }
 
-        private void backgroundWorkerVerfiydevfw_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
-        {
-
-
-        }
-
         /// <summary>
         /// A Substring that clamps to the end of the string instead of throwing. Mid("ABCDEF", 4,
         /// 5) is "EF", and a start past the end gives "". Negative arguments are not clamped.
@@ -1391,8 +1373,7 @@ namespace CustomerFWUCallarioHeadset
             ResourceSet rsetData = new ResourceSet(Common.resfile);
             // Cleared so a retry takes the begin address again from the first data record.
             m_fAddressBeginSet = false;
-            uint uContentNum = 0;
-            uContentNum = uContentNum = Convert.ToUInt32(rsetData.GetObject("NXPFWLineNum"));
+            uint uContentNum = Convert.ToUInt32(rsetData.GetObject("NXPFWLineNum"));
             curstate = eState.STATE_PROCESSING_DATA;
             backgroundWorkerProcessFWData.ReportProgress(0, eState.STATE_PROCESSING_DATA);
             if (fversion != 1)
@@ -1527,7 +1508,6 @@ namespace CustomerFWUCallarioHeadset
                         // Reaches 100 on the last line. The ProgressChanged handler ignores the
                         // number and only refreshes the labels.
                         backgroundWorkerProcessFWData.ReportProgress((int)((i + 1) * 100 / uContentNum));
-                        stringResult = "";
                         stringResult = rsetData.GetObject("NXPFWLine" + i.ToString()).ToString();
 
                         uint uFormerAddressBegin = 0;
