@@ -1716,7 +1716,7 @@ namespace CustomerFWUCallarioHeadset
             uint _t = 0;
             // Erase progress is (page start - begin) / (end - begin). With begin 0 and end 0x1FFF,
             // the page at 0x1000 reports 50%.
-            float fscale = 1.0f / (uint)(m_uAddressEnd - m_uAddressBegin);
+            float fscale = 1.0f / (m_uAddressEnd - m_uAddressBegin);
             try
             {
                 curstate = eState.STATE_ERASING_FLASH;
@@ -1760,7 +1760,7 @@ namespace CustomerFWUCallarioHeadset
                 // m_uAddressEnd + 1. With begin 0x0000, end 0x1FFF and page size 0x200, pages
                 // 0x0000-0x01FF through 0x1E00-0x1FFF are erased, then 0x2000-0x21FF, since 0x2000
                 // still meets the bound.
-                for (_t = m_uAddressBegin; _t <= (m_uAddressEnd + 1); _t += (uint)m_uPageSize)
+                for (_t = m_uAddressBegin; _t <= (m_uAddressEnd + 1); _t += m_uPageSize)
                 {
                     ushort erasestart = (ushort)(_t);
                     // Both ends of the page are cut to 16 bits, so the ranges hold only for images
@@ -1769,7 +1769,7 @@ namespace CustomerFWUCallarioHeadset
                     bool reterase = false;
                     bool erasefail = false;
 
-                    float pscale = (float)(_t - m_uAddressBegin) * fscale;
+                    float pscale = (_t - m_uAddressBegin) * fscale;
                     backgroundWorkerEraseFlash.ReportProgress((int)(100 * pscale));
                     // Up to three attempts are made to send the erase request, 100 ms apart. Once
                     // one is accepted, its status is polled up to three times and no further
@@ -1969,8 +1969,8 @@ namespace CustomerFWUCallarioHeadset
             // Only the local strul shrinks as packets are taken. m_strFormattedData stays whole
             // for the verify pass that walks it again.
             string strul = string.Copy(m_strFormattedData);
-            byte[] ret1 = new byte[(int)m_uDataPacketSize];
-            byte[] ret2 = new byte[(int)m_uDataPacketSize];
+            byte[] ret1 = new byte[m_uDataPacketSize];
+            byte[] ret2 = new byte[m_uDataPacketSize];
             if (COMMAND_VERIFY == bCommand)
             {
                 curstate = eState.STATE_VERIFYING_FIRMWARE;
@@ -2003,7 +2003,7 @@ namespace CustomerFWUCallarioHeadset
                 uint value = Convert.ToUInt32(Mid(stringoc, 6, 2), 16) * 256;
                 value += Convert.ToUInt32(Mid(stringoc, 8, 2), 16);
                 //message notification
-                float pscale = (float)(address - nPages) * fscale;
+                float pscale = (address - nPages) * fscale;
                 bk.ReportProgress((int)(100 * pscale));
 
                 //parse the packetdata
@@ -2015,7 +2015,7 @@ namespace CustomerFWUCallarioHeadset
 
                 // length never exceeds ret2.Length, because packets are closed at
                 // m_uDataPacketSize bytes when they are formatted.
-                for (_loop = 0; _loop < (uint)length; _loop++)
+                for (_loop = 0; _loop < length; _loop++)
                 {
                     string stringp8 = Mid(stringoc, _loop * 2 + 10, 2);
                     if ("" != stringp8)
@@ -2208,7 +2208,7 @@ namespace CustomerFWUCallarioHeadset
                     f_scale = (_t - Faddress) * f;  //Block aligment
                     backgroundWorkerProgramFW.ReportProgress((int)(f_scale * 100));
 
-                    byte[] Packetdata = br.ReadBytes((int)Common.PACKLEN);
+                    byte[] Packetdata = br.ReadBytes(Common.PACKLEN);
                     int ipgerror = 0;
                     while (ipgerror < Common.MAX_RETRY)
                     {
@@ -2265,7 +2265,7 @@ namespace CustomerFWUCallarioHeadset
                     f_scale = (_t - Faddress) * f;
                     backgroundWorkerProgramFW.ReportProgress((int)(f_scale * 100));
 
-                    byte[] Packetdata = br.ReadBytes((int)Common.PACKLEN);
+                    byte[] Packetdata = br.ReadBytes(Common.PACKLEN);
 
                     if (Packetdata.Length < Common.PACKLEN)
                     {
@@ -2593,10 +2593,10 @@ namespace CustomerFWUCallarioHeadset
                 for (uint _t = 0; _t < fs.Length;)
                 {
                     nxpdevice.Delay(1); //important for some special NXPs, it seems OTA will cache some times
-                    f_scale = ((long)_t - Faddress) * f;  //Block aligment
+                    f_scale = (_t - Faddress) * f;  //Block aligment
                     backgroundWorkerVerify.ReportProgress((int)(f_scale * 100));
 
-                    byte[] Packetdata = br.ReadBytes((int)Common.PACKLEN);
+                    byte[] Packetdata = br.ReadBytes(Common.PACKLEN);
                     byte[] Verifydata = new byte[(byte)(Packetdata.Length)];
                     int ipgerror = 0;
                     while (ipgerror < Common.MAX_RETRY)
@@ -2667,7 +2667,7 @@ namespace CustomerFWUCallarioHeadset
                     f_scale = (_t - Faddress) * f;
                     backgroundWorkerVerify.ReportProgress((int)(f_scale * 100));
 
-                    byte[] Packetdata = br.ReadBytes((int)Common.PACKLEN);
+                    byte[] Packetdata = br.ReadBytes(Common.PACKLEN);
 
                     if (Packetdata.Length < Common.PACKLEN)
                     {
