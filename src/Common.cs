@@ -10,7 +10,7 @@ namespace CustomerFWUCallarioHeadset
     }
 
     /// <summary>
-    /// Stages of an update. The zero value means that no update has started.
+    /// Stages of an update. STATE_IDLE, the zero value, means that no update has started.
     /// </summary>
     public enum eState
     {

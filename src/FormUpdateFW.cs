@@ -50,7 +50,7 @@ namespace CustomerFWUCallarioHeadset
         Common.VidPid NXPDevVidPid, NXPBLVidPid;
         Point lastPoint = Point.Empty;
         /// <summary>
-        /// Starts at the enum's zero value, which is read throughout as "no update started".
+        /// Starts at STATE_IDLE, which is read throughout as "no update started".
         /// </summary>
         eState curstate;
         bool retryclose = false;
@@ -341,9 +341,9 @@ namespace CustomerFWUCallarioHeadset
                     {
                         labelpluginDevice.ForeColor = Common.greendarktheme;
                     }
-                    // curstate starts at the enum's zero value, which these handlers treat as "no
-                    // update started". Only then is the page reset on removal.
-                    if (curstate == 0)
+                    // curstate starts at STATE_IDLE, which these handlers treat as "no update
+                    // started". Only then is the page reset on removal.
+                    if (curstate == eState.STATE_IDLE)
                     {
                         labelCurFWver.Visible = false;
                         labeltargetver.Visible = false;
@@ -364,7 +364,7 @@ namespace CustomerFWUCallarioHeadset
                     labelPromptMessage.ForeColor = Common.greendarktheme;
                     // After a write (DEVRESET) the chip may come back in its ROM form, and the
                     // update is then offered again.
-                    if ((curstate == 0) || (curstate == eState.DEVRESET))
+                    if ((curstate == eState.STATE_IDLE) || (curstate == eState.DEVRESET))
                     {
                         System.Threading.Thread.Sleep(2000);
                         labelCurFWver.ForeColor = Common.lightgray;
@@ -387,7 +387,7 @@ namespace CustomerFWUCallarioHeadset
                     {
                         labelpluginDevice.ForeColor = Common.greendarktheme;
                     }
-                    if (curstate == 0)
+                    if (curstate == eState.STATE_IDLE)
                     {
                         labelCurFWver.Visible = false;
                         labeltargetver.Visible = false;
@@ -487,7 +487,7 @@ namespace CustomerFWUCallarioHeadset
                             {
                                 // Found in its bootloader before any update: the update is offered
                                 // with the bundled controller version.
-                                if (curstate == 0)
+                                if (curstate == eState.STATE_IDLE)
                                 {
                                     labelCurFWver.Text = Properties.Resources.devicever;
                                     labelCurFWver.Visible = true;
@@ -537,7 +537,7 @@ namespace CustomerFWUCallarioHeadset
                 else
                 {
                     Common.nxpbldevconnected = false;
-                    if (curstate == 0)
+                    if (curstate == eState.STATE_IDLE)
                     {
                         progressBarupdate.Visible = false;
                         labelCurFWver.Visible = false;
@@ -682,9 +682,9 @@ namespace CustomerFWUCallarioHeadset
                             {
                                 Common.updateInfo.VerSame = true;
                             }
-                            // With Common.retailfw set, a first check (curstate 0) always offers
+                            // With Common.retailfw set, a first check (STATE_IDLE) always offers
                             // the update, whatever the numbers say.
-                            if (Common.retailfw && curstate == 0)
+                            if (Common.retailfw && curstate == eState.STATE_IDLE)
                             {
                                 Common.updateInfo.VerSame = false;
                             }
@@ -817,7 +817,7 @@ namespace CustomerFWUCallarioHeadset
                             backgroundWorkerProcessCXFW.RunWorkerAsync();
                         return;
                     }
-                    else if (curstate != 0 && Common.updateInfo.PID == "0514" && Common.updateInfo.TargetFWVer == Common.updateInfo.ActFWVer)
+                    else if (curstate != eState.STATE_IDLE && Common.updateInfo.PID == "0514" && Common.updateInfo.TargetFWVer == Common.updateInfo.ActFWVer)
                     {
                         labeltargetver.ForeColor = Common.lightgray;
                         labelCurFWver.Visible = true;
@@ -1201,7 +1201,7 @@ namespace CustomerFWUCallarioHeadset
                         System.Threading.Thread.Sleep(1000);
                         this.Close();
                     }
-                    else if (curstate == 0)
+                    else if (curstate == eState.STATE_IDLE)
                     {
                         labeltargetver.ForeColor = Common.lightgray;
                         labelPromptMessage.Visible = true;
