@@ -1961,16 +1961,16 @@ namespace CustomerFWUCallarioHeadset
         private bool ProgramFW(System.ComponentModel.BackgroundWorker bk, IntPtr handle, byte bCommand)
         {
             bool ret = true;
-            ushort nPages = (ushort)m_uAddressBegin, _loop = (ushort)m_uAddressEnd;
+            ushort addressBegin = (ushort)m_uAddressBegin, _loop = (ushort)m_uAddressEnd;
             // Progress is (address - begin) / (end - 1 - begin), with both addresses cut to 16
             // bits first. With begin 0x0000 and end 0x1FFF, a packet at 0x1000 shows 4096 / 8190,
             // about 50%.
-            float fscale = 1.0f / (_loop - 1 - nPages);
-            // Only the local strul shrinks as packets are taken. m_strFormattedData stays whole
-            // for the verify pass that walks it again.
-            string strul = string.Copy(m_strFormattedData);
-            byte[] ret1 = new byte[m_uDataPacketSize];
-            byte[] ret2 = new byte[m_uDataPacketSize];
+            float fscale = 1.0f / (_loop - 1 - addressBegin);
+            // Only the local stringPackets shrinks as packets are taken. m_strFormattedData stays
+            // whole for the verify pass that walks it again.
+            string stringPackets = string.Copy(m_strFormattedData);
+            byte[] statusReply = new byte[m_uDataPacketSize];
+            byte[] packetBytes = new byte[m_uDataPacketSize];
             if (COMMAND_VERIFY == bCommand)
             {
                 curstate = eState.STATE_VERIFYING_FIRMWARE;
@@ -1981,46 +1981,46 @@ namespace CustomerFWUCallarioHeadset
                 curstate = eState.STATE_DOWNLOADING_DATA;
                 bk.ReportProgress(0, eState.STATE_DOWNLOADING_DATA);
             }
-            while (strul.Length > 2)
+            while (stringPackets.Length > 2)
             {
-                string stringoc = "";
+                string stringPacket = "";
                 // Every packet is followed by exactly one space, so IndexOf finds the end of the
                 // current packet. The loop stops once only the empty tail is left.
-                int pos = strul.IndexOf(" ");
+                int pos = stringPackets.IndexOf(" ");
                 if (0 != pos)
                 {						//the data parsed from text file
-                    stringoc = Mid(strul, 0, pos);
-                    strul = Mid(strul, pos + 1, strul.Length);
+                    stringPacket = Mid(stringPackets, 0, pos);
+                    stringPackets = Mid(stringPackets, pos + 1, stringPackets.Length);
                 }
                 //message "write"
-                uint length = Convert.ToUInt32(Mid(stringoc, 0, 2), 16);
+                uint length = Convert.ToUInt32(Mid(stringPacket, 0, 2), 16);
                 // Characters 0-1 are the byte count, 2-5 the start address and 6-9 the last
                 // address, matching the layout built in backgroundWorkerProcessFWData_DoWork.
-                // "040010001301020304 " gives length 4, address 0x0010 and value 0x0013; the data
-                // starts at character 10.
-                uint address = Convert.ToUInt32(Mid(stringoc, 2, 2), 16) * 256;
-                address += Convert.ToUInt32(Mid(stringoc, 4, 2), 16);
-                uint value = Convert.ToUInt32(Mid(stringoc, 6, 2), 16) * 256;
-                value += Convert.ToUInt32(Mid(stringoc, 8, 2), 16);
+                // "040010001301020304 " gives length 4, address 0x0010 and last address 0x0013; the
+                // data starts at character 10.
+                uint address = Convert.ToUInt32(Mid(stringPacket, 2, 2), 16) * 256;
+                address += Convert.ToUInt32(Mid(stringPacket, 4, 2), 16);
+                uint lastAddress = Convert.ToUInt32(Mid(stringPacket, 6, 2), 16) * 256;
+                lastAddress += Convert.ToUInt32(Mid(stringPacket, 8, 2), 16);
                 //message notification
-                float pscale = (address - nPages) * fscale;
+                float pscale = (address - addressBegin) * fscale;
                 bk.ReportProgress((int)(100 * pscale));
 
                 //parse the packetdata
                 int iend;
                 // The send buffer is refilled with 0xFF before each packet, so bytes past a short
                 // packet's length never carry the previous packet's data.
-                for (iend = ret2.Length, _loop = 0; _loop < iend; _loop++)
-                    ret2[_loop] = 0xFF;
+                for (iend = packetBytes.Length, _loop = 0; _loop < iend; _loop++)
+                    packetBytes[_loop] = 0xFF;
 
-                // length never exceeds ret2.Length, because packets are closed at
+                // length never exceeds packetBytes.Length, because packets are closed at
                 // m_uDataPacketSize bytes when they are formatted.
                 for (_loop = 0; _loop < length; _loop++)
                 {
-                    string stringp8 = Mid(stringoc, _loop * 2 + 10, 2);
-                    if ("" != stringp8)
+                    string stringByte = Mid(stringPacket, _loop * 2 + 10, 2);
+                    if ("" != stringByte)
                     {
-                        ret2[_loop] = byte.Parse(stringp8, System.Globalization.NumberStyles.AllowHexSpecifier);
+                        packetBytes[_loop] = byte.Parse(stringByte, System.Globalization.NumberStyles.AllowHexSpecifier);
                     }
                 }
                 ret = true;
@@ -2031,8 +2031,8 @@ namespace CustomerFWUCallarioHeadset
                     nxpdevice.Delay(0);
                     bool retsucc = false;
                     // Sends bCommand, COMMAND_WRITE or COMMAND_VERIFY, with the start address and
-                    // the last address as the two 16-bit fields and the packet bytes in ret2.
-                    if (nxpdevice.WinUSB_ControlOut(handle, bCommand, (ushort)address, (ushort)value, (ushort)length, ret2))
+                    // the last address as the two 16-bit fields, and packetBytes as the data.
+                    if (nxpdevice.WinUSB_ControlOut(handle, bCommand, (ushort)address, (ushort)lastAddress, (ushort)length, packetBytes))
                     {
                         // The status is polled up to three times, 100 ms apart. A write waits 2 ms
                         // before each poll; a verify does not.
@@ -2044,16 +2044,14 @@ namespace CustomerFWUCallarioHeadset
                             }
                             // 0xFF marks "no answer yet". Only a changed first byte counts, so a
                             // read that leaves the buffer untouched is not taken as success.
-                            ret1[0] = 0xFF;
+                            statusReply[0] = 0xFF;
+                            ret = nxpdevice.WinUSB_ControlIn(handle, COMMAND_STATUS, 0, 0, 1, statusReply);
+                            if (ret && 0xFF != statusReply[0])
                             {
-                                ret = nxpdevice.WinUSB_ControlIn(handle, COMMAND_STATUS, 0, 0, 1, ret1);
-                                if (ret && 0xFF != ret1[0])
-                                {
-                                    retsucc = true;
-                                    break;
-                                }
-                                nxpdevice.Delay(100);
+                                retsucc = true;
+                                break;
                             }
+                            nxpdevice.Delay(100);
                         }
                         // A packet that was sent but whose status never changed ends the whole
                         // pass without being resent.
@@ -2087,7 +2085,7 @@ namespace CustomerFWUCallarioHeadset
                 if (!ret) break;
             }
             // True only when every packet went through and the string has been used up.
-            if (ret && strul.Length < 2)
+            if (ret && stringPackets.Length < 2)
             {
                 bk.ReportProgress(100);
                 return true;
