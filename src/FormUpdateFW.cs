@@ -278,8 +278,8 @@ namespace CustomerFWUCallarioHeadset
             // 27 buttons, Update sits at (600, 517) and Cancel at (500, 517).
             labelCurFWver.Location = new Point(labelCurFWver.Location.X, this.ClientSize.Height - 40 - labeltargetver.Height - labelCurFWver.Height);
             labeltargetver.Location = new Point(labeltargetver.Location.X, this.ClientSize.Height - 32 - labeltargetver.Height);
-            buttonUpdate.Location = new Point(this.ClientSize.Width - 40 - buttonUpdate.Width, this.ClientSize.Height - 30 - buttonUpdate.Size.Height);
-            buttonCancel.Location = new Point(this.ClientSize.Width - 50 - buttonUpdate.Width - buttonCancel.Width, this.ClientSize.Height - 30 - buttonCancel.Size.Height);
+            buttonUpdate.Location = new Point(this.ClientSize.Width - 40 - buttonUpdate.Width, this.ClientSize.Height - Common.hspacebtnbottom - buttonUpdate.Size.Height);
+            buttonCancel.Location = new Point(this.ClientSize.Width - 50 - buttonUpdate.Width - buttonCancel.Width, this.ClientSize.Height - Common.hspacebtnbottom - buttonCancel.Size.Height);
             if (Common.synapse)
             {
                 System.Threading.Thread.Sleep(200);
