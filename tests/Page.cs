@@ -22,13 +22,18 @@ namespace CustomerFWUCallarioHeadset.Tests
 
         public static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
 
-        /// <summary>Loads the package: the sample one, or one written from these keys.</summary>
+        static int packages;
+
+        /// <summary>
+        /// Loads the package: the sample one, or one written from these keys. Each is written to a
+        /// new file, as the page leaves a package it read open until its reader is collected.
+        /// </summary>
         public static void Load(Dictionary<string, object> keys = null)
         {
             string path = Path.Combine(Folder, "firmware.resources");
             if (keys != null)
             {
-                path = Path.Combine(Folder, "test-package.resources");
+                path = Path.Combine(Folder, "test-package" + ++packages + ".resources");
                 using (ResourceWriter writer = new ResourceWriter(path))
                 {
                     foreach (KeyValuePair<string, object> key in keys)
